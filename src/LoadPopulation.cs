@@ -89,6 +89,11 @@ namespace QUALANIX
 
 
 		public void Log (string msg) {
+			// The load thread hands its log lines to the UI thread that owns the window.
+			if (LogWindow.InvokeRequired) {
+				LogWindow.BeginInvoke(new Action<string>(Log), msg);
+				return;
+			}
 			LogWindow.AppendText(msg+"\n");
 		}
 
@@ -97,6 +102,10 @@ namespace QUALANIX
 		/// back to the normal style.
 		/// </summary>
 		public void LogBold (string msg) {
+			if (LogWindow.InvokeRequired) {
+				LogWindow.BeginInvoke(new Action<string>(LogBold), msg);
+				return;
+			}
 			LogWindow.AppendText("\n");
 			Color curColor = LogWindow.SelectionColor;
 			Font   curFont = LogWindow.SelectionFont;
