@@ -1,7 +1,8 @@
 // A stand-in for Microsoft SQL Server, for running and testing the loader where no SQL Server can be had. It speaks
 // the part of TDS 7.4 that the loader's SqlClient uses, with no TLS and no password check, and hands the storing on
-// to SQLite: one database, the file <database>.db, made with the schema scripts named after it.
-// Usage: SqlServer <database>.db [schema.sql ...] [-port N]
+// to SQLite: one database, the file <database>.db, made with the schema scripts named after it. With -instance it
+// also answers the SQL Server Browser for that instance name, and takes Windows logins without checking them.
+// Usage: SqlServer <database>.db [schema.sql ...] [-port N] [-instance NAME]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,7 +17,7 @@ using Microsoft.Data.Sqlite;
 namespace QUALANIX.Stubs
 {
 	class SqlServer {
-		static string dbFile, dbName;
+		static string dbFile, dbName, instance;
 		static int port = 1433;
 		// PRELOGIN answer: VERSION 15.0.2000, ENCRYPTION 0x02 (not supported).
 		static readonly byte[] preLogin = {0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 15, 0, 7, 0xD0, 0, 0, 2};
@@ -26,6 +27,8 @@ namespace QUALANIX.Stubs
 			for (int i = 0; i < args.Length; i++) {
 				if (args[i] == "-port")
 					port = int.Parse(args[++i]);
+				else if (args[i] == "-instance")
+					instance = args[++i];
 				else if (dbFile == null)
 					dbFile = args[i];
 				else
@@ -39,6 +42,8 @@ namespace QUALANIX.Stubs
 			}
 			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
+			if (instance != null)
+				Task.Run(Browse);
 			Console.WriteLine("SQL Server stand-in: database " + dbName + " on 127.0.0.1," + port);
 			while (true) {
 				TcpClient client = listener.AcceptTcpClient();
@@ -69,6 +74,8 @@ namespace QUALANIX.Stubs
 								Send(net, reply);
 								return;
 							}
+							else if (type == 0x11)
+								LoginAck(w);
 							else if (type == 1)
 								Run(w, db, Encoding.Unicode.GetString(msg, Headers(msg), msg.Length - Headers(msg)), new Dictionary<string, object>(), false);
 							else if (type == 3)
@@ -117,8 +124,65 @@ namespace QUALANIX.Stubs
 				Done(w, 0xFD, 2, 0);
 				return false;
 			}
-			LoginAck(w);
+			if ((msg[25] & 0x80) != 0) {
+				// integrated security: the SSPI data is SPNEGO carrying an NTLM NEGOTIATE
+				byte[] token = Der(0xA1, Der(0x30, Der(0xA0, new byte[] {0x0A, 1, 1}), Der(0xA1, Der(6, ntlmOid)),
+					Der(0xA2, Der(4, Challenge(msg.Skip(BitConverter.ToUInt16(msg, 78)).Take(BitConverter.ToUInt16(msg, 80)).ToArray())))));
+				w.Write((byte)0xED);
+				w.Write((ushort)token.Length);
+				w.Write(token);
+			} else
+				LoginAck(w);
 			return true;
+		}
+
+		static readonly byte[] ntlmOid = {0x2B, 6, 1, 4, 1, 0x82, 0x37, 2, 2, 0x0A};
+
+		static byte[] Der(byte tag, params byte[][] parts) {
+			byte[] content = parts.SelectMany(part => part).ToArray();
+			byte[] length = content.Length < 0x80 ? new byte[] {(byte)content.Length} : new byte[] {0x82, (byte)(content.Length >> 8), (byte)content.Length};
+			return new byte[] {tag}.Concat(length).Concat(content).ToArray();
+		}
+
+		// An NTLM CHALLENGE with the client's NEGOTIATE flags, Unicode rather than OEM, target type domain and target info.
+		static byte[] Challenge(byte[] negotiate) {
+			int at = Encoding.ASCII.GetString(negotiate).IndexOf("NTLMSSP\0");
+			byte[] domain = Encoding.Unicode.GetBytes("WORKGROUP");
+			byte[] info = AvPair(2, "WORKGROUP").Concat(AvPair(1, Environment.MachineName)).Concat(new byte[4]).ToArray();
+			MemoryStream challenge = new MemoryStream();
+			BinaryWriter w = new BinaryWriter(challenge);
+			w.Write(Encoding.ASCII.GetBytes("NTLMSSP\0"));
+			w.Write(2);
+			w.Write((ushort)domain.Length);
+			w.Write((ushort)domain.Length);
+			w.Write(56);
+			w.Write(BitConverter.ToUInt32(negotiate, at + 12) & ~2u | 0x810000);
+			w.Write(BitConverter.GetBytes(Random.Shared.NextInt64()));
+			w.Write(0L);
+			w.Write((ushort)info.Length);
+			w.Write((ushort)info.Length);
+			w.Write(56 + domain.Length);
+			w.Write(new byte[] {10, 0, 0x63, 0x45, 0, 0, 0, 15});
+			w.Write(domain);
+			w.Write(info);
+			return challenge.ToArray();
+		}
+
+		static byte[] AvPair(ushort id, string value) {
+			return BitConverter.GetBytes(id).Concat(BitConverter.GetBytes((ushort)(value.Length * 2))).Concat(Encoding.Unicode.GetBytes(value)).ToArray();
+		}
+
+		// SQL Server Browser: a request 0x04, the instance name, 0x00 gets the instance's TCP port.
+		static void Browse() {
+			UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 1434));
+			while (true) {
+				IPEndPoint client = null;
+				byte[] request = udp.Receive(ref client);
+				if (request[0] != 4 || !Encoding.ASCII.GetString(request, 1, request.Length - 1).TrimEnd('\0').Equals(instance, StringComparison.OrdinalIgnoreCase))
+					continue;
+				byte[] answer = Encoding.ASCII.GetBytes("ServerName;" + Environment.MachineName + ";InstanceName;" + instance + ";IsClustered;No;Version;15.0.2000.5;tcp;" + port + ";;");
+				udp.Send(new byte[] {5, (byte)answer.Length, (byte)(answer.Length >> 8)}.Concat(answer).ToArray(), answer.Length + 3, client);
+			}
 		}
 
 		static void LoginAck(BinaryWriter w) {

@@ -15,13 +15,13 @@ namespace QUALANIX.Tests
 	public class StandIn : IDisposable {
 		public const string Key = @"Software\Agency for Healthcare Research and Quality\Quality Indicators";
 		public const string Header = "fips_stco sex_cat age_cat race_cat pop_1995 pop_1996 pop_1997 pop_1998 pop_1999 pop_2000 pop_2001 pop_2002 pop_2003 pop_2004 pop_2005 pop_2006";
-		static readonly string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+		public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
 		readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		readonly Process server;
 
 		public StandIn(string arguments) {
 			Directory.CreateDirectory(folder);
-			server = Start("dotnet", "\"" + root + "/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll\" qualityindicators.db \"" + root + "/src/area_population.sql\" " + arguments);
+			server = Start("dotnet", "\"" + Root + "/stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll\" qualityindicators.db \"" + Root + "/src/area_population.sql\" " + arguments);
 			server.StandardOutput.ReadLine();
 		}
 
