@@ -77,7 +77,7 @@ namespace QUALANIX.Stubs
 							else if (type == 0x11)
 								LoginAck(w);
 							else if (type == 1)
-								Run(w, db, Encoding.Unicode.GetString(msg, Headers(msg), msg.Length - Headers(msg)), new Dictionary<string, object>(), false);
+								Run(w, db, Encoding.Unicode.GetString(msg.AsSpan(Headers(msg))), new Dictionary<string, object>(), false);
 							else if (type == 3)
 								Rpc(w, db, msg);
 						} catch (Exception e) {

@@ -6,10 +6,6 @@ namespace QUALANIX.Tests
 {
 	public class LoadTests
 	{
-		static string Rows(params int[] numbers) {
-			return string.Concat(numbers.Select(n => StandIn.Row(n) + "\n"));
-		}
-
 		[Fact]
 		public void LoadReplacesTheTableWithTheFilesRows() {
 			using (StandIn db = new StandIn("-port 14330")) {
@@ -18,7 +14,7 @@ namespace QUALANIX.Tests
 				string log = db.Load(new string[] {StandIn.Header}.Concat(Enumerable.Range(0, 7).Select(StandIn.Row)).ToArray());
 				Assert.Contains("Adding the remaining 2 rows.", log);
 				Assert.Contains("Loaded 7 in", log);
-				Assert.Equal(Rows(0, 1, 2, 3, 4, 5, 6), db.Rows());
+				Assert.Equal(StandIn.Lines(0, 1, 2, 3, 4, 5, 6), db.Rows());
 			}
 		}
 
@@ -29,7 +25,7 @@ namespace QUALANIX.Tests
 				string bad = "1001 1 x 1";
 				string log = db.Load(StandIn.Header, bad, StandIn.Row(1), bad, bad, bad, bad, StandIn.Row(2));
 				Assert.Contains("Loaded 2 in", log);
-				Assert.Equal(Rows(1, 2), db.Rows());
+				Assert.Equal(StandIn.Lines(1, 2), db.Rows());
 
 				Assert.Contains("Too many errors. quitting", db.Load(StandIn.Header, bad, bad, bad, bad, bad, bad, StandIn.Row(3)));
 				Assert.Equal("", db.Rows());

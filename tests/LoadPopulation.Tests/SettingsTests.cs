@@ -35,7 +35,7 @@ namespace QUALANIX.Tests
 				global.dsn = Default;
 				Environment.SetEnvironmentVariable("NTLM_USER_FILE", StandIn.Root + "/stubs/ntlm-user");
 				Assert.Contains("Loaded 2 in", db.Load(StandIn.Header, StandIn.Row(1), StandIn.Row(2)));
-				Assert.Equal(StandIn.Row(1) + "\n" + StandIn.Row(2) + "\n", db.Rows());
+				Assert.Equal(StandIn.Lines(1, 2), db.Rows());
 			}
 		}
 	}

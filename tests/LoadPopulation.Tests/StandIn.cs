@@ -60,6 +60,11 @@ namespace QUALANIX.Tests
 			return string.Join(" ", new int[] {1001 + n, 1 + n % 2, 1 + n % 18, 1 + n % 3}.Concat(Enumerable.Range(0, 12).Select(y => 1000 * n + y)));
 		}
 
+		/// <summary>These rows as Rows reads them back.</summary>
+		public static string Lines(params int[] numbers) {
+			return string.Concat(numbers.Select(n => Row(n) + "\n"));
+		}
+
 		/// <summary>Writes the named IS_SQLSERVER_ values, given as name, value, name, value.</summary>
 		public static void Settings(RegistryKey hive, params string[] values) {
 			using (RegistryKey key = hive.CreateSubKey(Key)) {
