@@ -49,7 +49,12 @@ namespace QUALANIX.Tests
 		public string Load(params string[] lines) {
 			string file = Path.Combine(folder, Path.GetRandomFileName());
 			File.WriteAllLines(file, lines);
-			global.args = new string[] {file};
+			return RunLoad(file);
+		}
+
+		/// <summary>Runs the loader as its window does, with these arguments, and returns its log.</summary>
+		public static string RunLoad(params string[] args) {
+			global.args = args;
 			LoadPopulation form = new LoadPopulation();
 			form.RunLoad();
 			return form.Controls["LogWindow"].Text;

@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using Xunit;
 
 namespace QUALANIX.Tests
@@ -7,10 +6,7 @@ namespace QUALANIX.Tests
 	{
 		[Fact]
 		public void RunLoadWithoutFileLogsTheError() {
-			global.args = new string[0];
-			LoadPopulation form = new LoadPopulation();
-			form.RunLoad();
-			string log = form.Controls["LogWindow"].Text;
+			string log = StandIn.RunLoad();
 			Assert.Contains("Error.  You must pass the filename to this program.", log);
 			Assert.Contains("Click the X to close this window", log);
 		}
