@@ -359,7 +359,8 @@ namespace QUALANIX
 		/// <summary>
 		/// Parses space-separated integers into parms in order. Runs of spaces are skipped because
 		/// empty tokens are ignored. A token that fails to parse, or an extra token past the last
-		/// parameter, is caught here and makes the method return false.
+		/// parameter, is caught here and makes the method return false. So does a line with fewer
+		/// tokens than parameters.
 		/// </summary>
 		private bool PopulateParms(string line, ref SqlParameter[] parms) {
 			// what we'll get here is a string of column values that is a member of a batch
@@ -391,7 +392,7 @@ namespace QUALANIX
 					}
 				}
 			}
-			return true;
+			return counter == parms.Length;
 		}
 
 		private bool LoadFile(string fn)

@@ -23,7 +23,7 @@ namespace QUALANIX.Tests
 			using (StandIn db = new StandIn("-port 14330")) {
 				StandIn.Settings(Registry.CurrentUser, "SERVER", "localhost,14330", "AUTHENTICATION", "1");
 				string bad = "1001 1 x 1";
-				string log = db.Load(StandIn.Header, bad, StandIn.Row(1), bad, bad, bad, bad, StandIn.Row(2));
+				string log = db.Load(StandIn.Header, bad, StandIn.Row(1), "1001 1 3", bad, "", bad, StandIn.Row(2));
 				Assert.Contains("Loaded 2 in", log);
 				Assert.Equal(StandIn.Lines(1, 2), db.Rows());
 
