@@ -507,7 +507,7 @@ namespace QUALANIX
 
 					catch ( Exception e ){
 						Log("Error saving: "+e.ToString());
-						break;
+						return false;
 					}
                     
 
@@ -537,6 +537,7 @@ namespace QUALANIX
 						}
 					} catch (Exception e) {
 						Log("Error saving: "+e.ToString());
+						return false;
 					}
 				}
 

@@ -32,6 +32,12 @@ namespace QUALANIX.Tests
 
 				Assert.Contains("The file is empty", db.Load());
 
+				// sex_cat 300 doesn't fit its tinyint: the insert fails, in a batch of five or alone
+				string tooLarge = "1001 300 1 1 1 2 3 4 5 6 7 8 9 10 11 12";
+				Assert.DoesNotContain("Loaded", db.Load(StandIn.Header, StandIn.Row(1), tooLarge, StandIn.Row(2), StandIn.Row(3), StandIn.Row(4)));
+				Assert.Equal("", db.Rows());
+				Assert.DoesNotContain("Loaded", db.Load(StandIn.Header, StandIn.Row(1), StandIn.Row(2), StandIn.Row(3), StandIn.Row(4), StandIn.Row(5), tooLarge));
+
 				StandIn.Settings(Registry.CurrentUser, "SERVER", "localhost,1");
 				Assert.Contains("Error opening database", db.Load(StandIn.Header, StandIn.Row(1)));
 			}
