@@ -554,6 +554,7 @@ namespace QUALANIX
 			catch ( Exception e)
 			{
 				Log(e.ToString());
+				return false;
 			}
 			finally
 			{

@@ -31,6 +31,7 @@ namespace QUALANIX.Tests
 				Assert.Equal("", db.Rows());
 
 				Assert.Contains("The file is empty", db.Load());
+				Assert.True(StandIn.StaysOpen("no such file.txt"));
 
 				// sex_cat 300 doesn't fit its tinyint: the insert fails, in a batch of five or alone
 				string tooLarge = "1001 300 1 1 1 2 3 4 5 6 7 8 9 10 11 12";

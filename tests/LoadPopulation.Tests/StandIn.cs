@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -58,6 +59,18 @@ namespace QUALANIX.Tests
 			LoadPopulation form = new LoadPopulation();
 			form.RunLoad();
 			return form.Controls["LogWindow"].Text;
+		}
+
+		/// <summary>Shows the loader's window, which starts the load with these arguments, until it logs its last line; tells whether the window is still open.</summary>
+		public static bool StaysOpen(params string[] args) {
+			global.args = args;
+			using (LoadPopulation form = new LoadPopulation()) {
+				form.Show();
+				DateTime end = DateTime.Now.AddSeconds(60);
+				while (!form.IsDisposed && !form.Controls["LogWindow"].Text.Contains("Click the X") && DateTime.Now < end)
+					Application.DoEvents();
+				return !form.IsDisposed;
+			}
 		}
 
 		/// <summary>A line of 16 values that differ from those of other rows.</summary>
