@@ -403,7 +403,7 @@ namespace QUALANIX
 
 			SqlConnection cnn = null;
 			SqlCommand cmd = null;
-			StreamReader sr;
+			StreamReader sr = null;
 			string curDataRow=null;
 
 			DateTime start;
@@ -558,6 +558,8 @@ namespace QUALANIX
 			}
 			finally
 			{
+				if (sr!=null)
+					sr.Close();
 				try {
 					if (cnn!=null && cnn.State == ConnectionState.Open)
 						cnn.Close();
