@@ -79,7 +79,7 @@ namespace QUALANIX
 		/// <summary>
 		/// Starts the load on a background thread
 		/// </summary>
-		private void Form3_Load(object sender, System.EventArgs e)
+		private void LoadPopulation_Load(object sender, System.EventArgs e)
 		{
             // The load runs off the UI thread so the form can still paint while rows are inserted.
             Thread t = new Thread(new ThreadStart(RunLoad));
@@ -317,7 +317,7 @@ namespace QUALANIX
             this.Controls.Add(this.QUALANIXPicture);
             this.Name = "LoadPopulation";
             this.Text = "QUALANIX QI Population Loader";
-            this.Load += new System.EventHandler(this.Form3_Load);
+            this.Load += new System.EventHandler(this.LoadPopulation_Load);
             this.ResumeLayout(false);
 
         }
