@@ -415,10 +415,8 @@ namespace QUALANIX
 			int numCols = strat_columns.Length+population_columns.Length;
 			for (int i=0; i<batchSize; i++) {
 				string qryPart;
-				SqlParameter[] tempParms;
-				MakeQueryParts("_p"+i, out qryPart, out tempParms);
+				MakeQueryParts("_p"+i, out qryPart, out parms[i]);
 				qry+="  "+qryPart+"\n";
-				parms[i] = tempParms;
 			}
 
 			try
