@@ -512,7 +512,6 @@ namespace QUALANIX
 					rowNum ++;
 				}
 
-				sr.Close();
 				Log("Read "+rowNum+" rows from the file "+fn);
 
 				// The leftover rows cannot use the 5-statement command, because it would also
